@@ -1,0 +1,8 @@
+namespace RTCP.Networking
+{
+    public enum ServerState
+    {
+        Stopped,
+        Running
+    }
+}

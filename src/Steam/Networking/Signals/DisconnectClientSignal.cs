@@ -1,0 +1,12 @@
+using Steamworks;
+
+namespace RTCP.Steam.Networking.Signals
+{
+    [System.Serializable]
+    public class DisconnectClientSignal : Signal
+    {
+        public DisconnectClientSignal(CSteamID steamIDRemote, EP2PSend eP2PSendType, byte[] data, int nChannel) : base(steamIDRemote, eP2PSendType, data, nChannel)
+        {
+        }
+    }
+}

@@ -1,0 +1,9 @@
+using System;
+
+namespace RTCP.Utils
+{
+    interface ICloneable<T>
+    {
+        T CloneDeep();
+    }
+}
