@@ -118,9 +118,9 @@ namespace RTCP.Networking
                             this,
                             asyncHelper.packetByteData.Unwrap()
                             ));
-                            asyncHelper.packetByteData = new BufferedPacket();
                         }
                         catch (Exception ex) { RTCPDebugLogger.Log(ex); }
+                        asyncHelper.packetByteData = new BufferedPacket();
                     }
                 }
 

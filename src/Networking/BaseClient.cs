@@ -9,6 +9,7 @@ namespace RTCP.Networking
             socketWrapper.OnPacketReceived += HandlePacketReceived;
             socketWrapper.OnPacketSent += HandlePacketSent;
             socketWrapper.OnError += HandleError;
+            socketWrapper.OnDisconnect += HandleDisconnect;
         }
 
         public virtual void HandlePacketReceived(object sender, ReceivedPacketEventArgs args) { }
