@@ -1,5 +1,6 @@
 using RTCP.Networking;
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -39,6 +40,15 @@ namespace RTCP.Tests
                     Thread.Sleep(50);
                 }
             }
+        }
+
+        // connects one more client and waits until the server's OnNewClientConnected has added it to connected
+        public static TcpClient Connect<TClient>(int port, List<TClient> connected)
+        {
+            int before = connected.Count;
+            var tcp = Connect(port);
+            WaitUntil(() => connected.Count == before + 1);
+            return tcp;
         }
 
         public static void WaitUntil(Func<bool> condition)

@@ -34,23 +34,15 @@ namespace RTCP.Tests
             server.OnPacketReceived += (s, args) => received.Enqueue(args);
         }
 
-        System.Net.Sockets.TcpClient ConnectClient()
-        {
-            int before = connected.Count;
-            var tcp = Connect(port);
-            WaitUntil(() => connected.Count == before + 1);
-            return tcp;
-        }
-
         [Fact]
         public void ServerRoutesPacketsAndStopClosesItsClients()
         {
             server.RunAsync();
             try
             {
-                using (var a = ConnectClient())
-                using (var b = ConnectClient())
-                using (var c = ConnectClient())
+                using (var a = Connect(port, connected))
+                using (var b = Connect(port, connected))
+                using (var c = Connect(port, connected))
                 {
                     RecordingClient clientA = connected[0], clientB = connected[1], clientC = connected[2];
                     Assert.Same(clientB, server.GetClient(server.GetSocket(clientB)));
@@ -90,7 +82,7 @@ namespace RTCP.Tests
             server.RunAsync();
             try
             {
-                using (var tcp = ConnectClient())
+                using (var tcp = Connect(port, connected))
                 {
                     var client = connected[0];
                     tcp.Client.Send(Frame(Text("ping")));
@@ -121,7 +113,7 @@ namespace RTCP.Tests
             server.RunAsync();
             try
             {
-                using (var tcp = ConnectClient())
+                using (var tcp = Connect(port, connected))
                 {
                     tcp.Client.Send(Frame(Text("first")).Concat(Frame(Text("second"))).ToArray());
                     WaitUntil(() => texts.Contains("second"));

@@ -23,34 +23,27 @@ namespace RTCP.Tests
             relay.OnNewClientConnected += (s, args) => { lock (connected) connected.Add(args.GetClient()); };
             try
             {
-                using (var a = Connect(port))
+                using (var a = Connect(port, connected))
+                using (var b = Connect(port, connected))
+                using (var c = Connect(port, connected))
                 {
-                    WaitUntil(() => connected.Count == 1);
-                    using (var b = Connect(port))
+                    relay.InterceptTrafficHook = (Client sender, Client receiver, ref BufferedPacket packet) =>
                     {
-                        WaitUntil(() => connected.Count == 2);
-                        using (var c = Connect(port))
-                        {
-                            WaitUntil(() => connected.Count == 3);
-                            relay.InterceptTrafficHook = (Client sender, Client receiver, ref BufferedPacket packet) =>
-                            {
-                                if (sender == connected[0] && receiver == connected[1])
-                                    return false;
-                                if (receiver == connected[2])
-                                    packet = new Packet(Id, EP2PSend.Reliable, Encoding.UTF8.GetBytes("changed"), 0);
-                                return true;
-                            };
+                        if (sender == connected[0] && receiver == connected[1])
+                            return false;
+                        if (receiver == connected[2])
+                            packet = new Packet(Id, EP2PSend.Reliable, Encoding.UTF8.GetBytes("changed"), 0);
+                        return true;
+                    };
 
-                            a.Client.Send(Frame(new AcceptClientSignal(Id, "ticket", EP2PSend.Reliable, Encoding.UTF8.GetBytes("hello"), 0)));
-                            var echo = Assert.IsType<AcceptClientSignal>(Read(a));
-                            Assert.Equal("ticket", echo.authTicket);
-                            Assert.Equal("hello", Text(echo));
-                            Assert.Equal("changed", Text(Read(c)));
+                    a.Client.Send(Frame(new AcceptClientSignal(Id, "ticket", EP2PSend.Reliable, Encoding.UTF8.GetBytes("hello"), 0)));
+                    var echo = Assert.IsType<AcceptClientSignal>(Read(a));
+                    Assert.Equal("ticket", echo.authTicket);
+                    Assert.Equal("hello", Text(echo));
+                    Assert.Equal("changed", Text(Read(c)));
 
-                            b.Client.Send(Frame(new DisconnectClientSignal(Id, EP2PSend.Reliable, Encoding.UTF8.GetBytes("from b"), 0)));
-                            Assert.Equal("from b", Text(Read(b)));
-                        }
-                    }
+                    b.Client.Send(Frame(new DisconnectClientSignal(Id, EP2PSend.Reliable, Encoding.UTF8.GetBytes("from b"), 0)));
+                    Assert.Equal("from b", Text(Read(b)));
                 }
             }
             finally
