@@ -10,7 +10,7 @@ using System.Text;
 using System.Threading;
 using Xunit;
 
-// Server<TClient>.clients is static per client type: servers under test must not run at the same time.
+// the debug log test makes debug.debug and takes Console.Error, which the other tests' logging would write to
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace RTCP.Tests

@@ -1,8 +1,12 @@
+using RTCP.Networking;
+using RTCP.Steam.Networking;
 using RTCP.Steam.Networking.Signals;
 using RTCP.Utils;
 using Steamworks;
 using System.Collections.Generic;
 using System.IO;
+using System.Runtime.Serialization;
+using System.Runtime.Serialization.Formatters.Binary;
 using Xunit;
 
 namespace RTCP.Tests
@@ -29,6 +33,11 @@ namespace RTCP.Tests
             Assert.Equal("plugin", infoBack.name);
             Assert.Equal("load", infoBack.command);
             Assert.Equal(new byte[] { 9, 8 }, infoBack.files["plugin.dll"]);
+
+            // bytes from a peer may name any serializable type: only packets and what they hold are made
+            var other = new MemoryStream();
+            new BinaryFormatter().Serialize(other, new System.Collections.ArrayList { "not a packet" });
+            Assert.Throws<SerializationException>(() => new BufferedPacket(other.ToArray()).Unwrap());
         }
 
         [Fact]
@@ -65,6 +74,8 @@ namespace RTCP.Tests
             Assert.Equal(typeof(PluginInfoSignal), binder.BindToType("RTCP.Steam.Networking.Signals.PluginInfoSignal"));
             Assert.True(binder.ContainsType("RTCP.Networking.BufferedPacket"));
             Assert.False(binder.ContainsType("System.String"));
+            Assert.Equal(typeof(PluginInfoSignal), binder.BindToType(binder.BindToName(typeof(PluginInfoSignal))));
+            Assert.Equal(typeof(DedicatedServer<Client>), binder.BindToType(binder.BindToName(typeof(DedicatedServer<Client>))));
         }
     }
 }

@@ -22,6 +22,9 @@ namespace RTCP.Tests
                 listener.Stop();
                 var received = new ConcurrentQueue<BufferedPacket>();
                 receiver.OnPacketReceived += (s, args) => received.Enqueue(args.packet);
+                var ended = new ConcurrentQueue<string>();
+                receiver.OnError += (s, args) => ended.Enqueue("error");
+                receiver.OnDisconnect += (s, args) => ended.Enqueue("disconnect");
                 receiver.StartReceive();
 
                 var sender = new AsyncSocketWrapper(tcp.Client);
@@ -42,6 +45,12 @@ namespace RTCP.Tests
                 Assert.Equal("second", Text(packets[1]));
                 Assert.Equal(big.Data, packets[2].Data);
                 Assert.Equal("last", Text(packets[3]));
+
+                // after a negative size the stream can't be read on
+                tcp.Client.Send(System.BitConverter.GetBytes(-5).Concat(Frame(Text("after"))).ToArray());
+                WaitUntil(() => ended.Count == 2);
+                Assert.Equal(new[] { "disconnect", "error" }, ended.OrderBy(e => e));
+                Assert.Equal(4, received.Count);
                 receiver.Close();
             }
         }

@@ -75,6 +75,8 @@ namespace RTCP.Networking
                 if (bytesReceived == 0)
                 {
                     // connection closed
+                    Close();
+                    OnDisconnect?.Invoke(this, new DisconnectEventArgs(this));
                     return;
                 }
 
@@ -133,7 +135,16 @@ namespace RTCP.Networking
                     OnError?.Invoke(this, new ErrorEventArgs(ex));
                 }
             }
-            catch(Exception ex) { RTCPDebugLogger.Log(ex); }
+            catch(Exception ex)
+            {
+                // receiving can't go on from here: report it as a failed receive does
+                RTCPDebugLogger.Log(ex);
+                try
+                {
+                    OnError?.Invoke(this, new ErrorEventArgs(ex));
+                }
+                catch (Exception handlerEx) { RTCPDebugLogger.Log(handlerEx); }
+            }
         }
 
         public void Send(byte[] data)

@@ -48,7 +48,8 @@ namespace RTCP.Networking
 
             if (packetSize > -1)
             {
-                this.stream = new MemoryStream(packetSize);
+                // the size comes from the peer: the stream grows with the data that really arrives
+                this.stream = new MemoryStream(Math.Min(packetSize, RawSocketStreamPacketBufferChunk.BufferSize));
                 return;
             }
             this.stream = new MemoryStream();

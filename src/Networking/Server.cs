@@ -11,7 +11,7 @@ namespace RTCP.Networking
 {
     public class Server<TClient> where TClient : BaseClient, new()
     {
-        public static ConcurrentDictionary<AsyncSocketWrapper, TClient> clients = new ConcurrentDictionary<AsyncSocketWrapper, TClient>();
+        public ConcurrentDictionary<AsyncSocketWrapper, TClient> clients = new ConcurrentDictionary<AsyncSocketWrapper, TClient>();
 
         private readonly Thread listeningThread;
         private readonly TcpListener listener;
@@ -215,7 +215,7 @@ namespace RTCP.Networking
                         }
                         var client = new TClient();
                         var clientSocket = new AsyncSocketWrapper(s);
-                        clientSocket.OnPacketReceived += OnPacketReceived;
+                        clientSocket.OnPacketReceived += (sender, args) => OnPacketReceived?.Invoke(sender, args);
                         client.AttachSocket(clientSocket);
                         clients.TryAdd(clientSocket, client);
                         OnNewClientConnected?.Invoke(this, new NewClientConnectedEventArgs<TClient>(client));
