@@ -65,7 +65,7 @@ namespace RTCP.Networking
         public virtual BufferedPacket Unwrap()
         {
             BinaryFormatter binaryFormatter = new BinaryFormatter();
-            binaryFormatter.Binder = new Utils.AllowAllAssemblyVersionsDeserializationBinderAA();
+            binaryFormatter.Binder = new Utils.AllowAllAssemblyVersionsDeserializationBinder();
             stream.Position = 0; // reset position to beginning before deserialisation.
             BufferedPacket outputObject = (BufferedPacket)binaryFormatter.Deserialize(stream);
             return outputObject;

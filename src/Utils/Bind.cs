@@ -5,7 +5,7 @@ using Sirenix.Serialization;
 
 namespace RTCP.Utils
 {
-    sealed class AllowAllAssemblyVersionsDeserializationBinderAA : System.Runtime.Serialization.SerializationBinder
+    sealed class AllowAllAssemblyVersionsDeserializationBinder : System.Runtime.Serialization.SerializationBinder
     {
         // besides packets themselves, the only types that a packet's fields hold
         private static readonly Type[] packetFieldTypes = { typeof(System.IO.MemoryStream), typeof(Steamworks.CSteamID), typeof(Steamworks.EP2PSend), typeof(Dictionary<string, byte[]>), typeof(KeyValuePair<string, byte[]>), EqualityComparer<string>.Default.GetType() };
