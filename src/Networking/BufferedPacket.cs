@@ -67,8 +67,7 @@ namespace RTCP.Networking
             BinaryFormatter binaryFormatter = new BinaryFormatter();
             binaryFormatter.Binder = new Utils.AllowAllAssemblyVersionsDeserializationBinder();
             stream.Position = 0; // reset position to beginning before deserialisation.
-            BufferedPacket outputObject = (BufferedPacket)binaryFormatter.Deserialize(stream);
-            return outputObject;
+            return (BufferedPacket)binaryFormatter.Deserialize(stream);
         }
 
         public virtual BufferedPacket Wrap()

@@ -110,8 +110,7 @@ namespace RTCP.Networking
                 var query = clients.Where(kvp => kvp.Value == client);
                 if (!query.Any())
                     return null;
-                var curItem = query.First();
-                return curItem.Key;
+                return query.First().Key;
             }
             catch (Exception ex) { RTCPDebugLogger.Log(ex); }
 
@@ -176,10 +175,10 @@ namespace RTCP.Networking
         {
             try
             {
-                AsyncSocketWrapper awsc = GetSocket(client);
-                if (awsc != null)
+                AsyncSocketWrapper socket = GetSocket(client);
+                if (socket != null)
                 {
-                    clients.TryRemove(awsc, out _);
+                    clients.TryRemove(socket, out _);
                 }
             }
             catch (Exception ex) { RTCPDebugLogger.Log(ex); }

@@ -18,8 +18,7 @@ namespace RTCP.Steam.Networking
                 var query = clients.Where(kvp => ((IPEndPoint)kvp.Key.Raw.RemoteEndPoint).Address.Equals(iPAddress));
                 if (!query.Any())
                     return null;
-                var curItem = query.First();
-                return curItem.Key;
+                return query.First().Key;
             }
             catch (Exception ex) { RTCPDebugLogger.Log(ex); }
 
@@ -32,10 +31,10 @@ namespace RTCP.Steam.Networking
             {
                 if (client == null)
                     return;
-                AsyncSocketWrapper awsc = client.GetSocket();
-                if (awsc != null)
+                AsyncSocketWrapper socket = client.GetSocket();
+                if (socket != null)
                 {
-                    clients.TryRemove(awsc, out var removedClient);
+                    clients.TryRemove(socket, out _);
                 }
             }
             catch (Exception ex) { RTCPDebugLogger.Log(ex); }
